@@ -2,7 +2,7 @@ using System;
 
 namespace IxriVex
 {
-    class RWIo
+    public class RWIo
     {
         const Byte KB_STATUS_port = 0x64;
         const Byte KB_CMD_port = 0x64;

@@ -2,7 +2,7 @@ using System;
 
 namespace IxriVex
 {
-    class RWIoI2C
+    public class RWIoI2C
     {
         const Byte OEM_EC_BRAM_BANK = 0x90;
         const Byte OEM_EC_BRAM_ADR = 0x91;
