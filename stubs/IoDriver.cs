@@ -172,7 +172,7 @@ namespace IxriVex
             {
                 return mailbox[ports[0x300]];
             }
-            if (port == 0x2F && ports[0x2E] == 0x2F && sio[0x2E] == 0x12)
+            if (port == 0x2F && AtRamByte())
             {
                 return ram[RamAddress()];
             }
@@ -223,7 +223,7 @@ namespace IxriVex
             {
                 WriteMailbox(ports[0x300], value);
             }
-            else if (port == 0x2F && ports[0x2E] == 0x2F && sio[0x2E] == 0x12)
+            else if (port == 0x2F && AtRamByte())
             {
                 SetRam(RamAddress(), value);
             }
@@ -332,6 +332,14 @@ namespace IxriVex
             return index;
         }
 
+        /// <summary>
+        /// True when port 0x2F reaches the EC RAM byte: register 0x2F selected, inner index 0x12.
+        /// </summary>
+        static bool AtRamByte()
+        {
+            return ports[0x2E] == 0x2F && sio[0x2E] == 0x12;
+        }
+
         static UInt16 RamAddress()
         {
             return (UInt16)(sio[0x111] << 8 | sio[0x110]);
@@ -344,13 +352,16 @@ namespace IxriVex
         /// </summary>
         static void SetRam(UInt16 addr, Byte value)
         {
-            if (addr == 0x103F && ram[0x103E] == 0x0F && ram[0x103C] == 0xFE)
+            if (addr == 0x103F && ram[0x103E] == 0x0F)
             {
-                ExternalFlash.EndFrame();
-            }
-            else if (addr == 0x103F && ram[0x103E] == 0x0F && ram[0x103C] == 0xFD)
-            {
-                value = ExternalFlash.Transfer(value);
+                if (ram[0x103C] == 0xFE)
+                {
+                    ExternalFlash.EndFrame();
+                }
+                else if (ram[0x103C] == 0xFD)
+                {
+                    value = ExternalFlash.Transfer(value);
+                }
             }
             ram[addr] = value;
         }
