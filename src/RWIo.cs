@@ -169,14 +169,14 @@ namespace IxriVex
 
         public static void toggle_SI(Byte data)
         {
-            IoManager.WriteIoPortByte(0x201, 0xfd);
-            IoManager.WriteIoPortByte(0x204, data);
+            IoManager.WriteIoPortByte(Host_Indirect_Port + 1, 0xfd);
+            IoManager.WriteIoPortByte(Host_Indirect_Port + 4, data);
         }
 
         public static void CSE_high()
         {
-            IoManager.WriteIoPortByte(0x201, 0xfe);
-            IoManager.WriteIoPortByte(0x204, 0x0);
+            IoManager.WriteIoPortByte(Host_Indirect_Port + 1, 0xfe);
+            IoManager.WriteIoPortByte(Host_Indirect_Port + 4, 0x0);
         }
 
         /// <summary>
@@ -267,16 +267,16 @@ namespace IxriVex
         }
 
         /// <summary>
-        /// Ports 512 to 516 are 0x200 to 0x204 from Host_Indirect_Port; three address bytes go to
-        /// 515, 514 and 512, AR1 to 513, and DR to 516.
+        /// Address bytes 3, 2 and 0 of the host window are set to 0xff and byte 1 to AR1; DR goes to
+        /// the data port at Host_Indirect_Port + 4.
         /// </summary>
         public static void WriteSMIMAR3100(Byte AR1 , Byte DR)
         {
-            IoManager.WriteIoPortByte(515, 0xff);
-            IoManager.WriteIoPortByte(514, 0xff);
-            IoManager.WriteIoPortByte(513, AR1);
-            IoManager.WriteIoPortByte(512, 0xff);
-            IoManager.WriteIoPortByte(516, DR);
+            IoManager.WriteIoPortByte(Host_Indirect_Port + 3, 0xff);
+            IoManager.WriteIoPortByte(Host_Indirect_Port + 2, 0xff);
+            IoManager.WriteIoPortByte(Host_Indirect_Port + 1, AR1);
+            IoManager.WriteIoPortByte(Host_Indirect_Port, 0xff);
+            IoManager.WriteIoPortByte(Host_Indirect_Port + 4, DR);
         }
         
         /// <summary>
@@ -316,18 +316,18 @@ namespace IxriVex
             WriteSMIMAR3100(0xfd, 215);
 
             // Address bytes are sent high to low; FA2=0x01, FA1=0x04, FA0=0x00 selects 0x010400.
-            IoManager.WriteIoPortByte(516, FA2);
-            IoManager.WriteIoPortByte(516, FA1);
-            IoManager.WriteIoPortByte(516, FA0);
+            IoManager.WriteIoPortByte(Host_Indirect_Port + 4, FA2);
+            IoManager.WriteIoPortByte(Host_Indirect_Port + 4, FA1);
+            IoManager.WriteIoPortByte(Host_Indirect_Port + 4, FA0);
 
             WriteSMIMAR3100(0xfe, 0);
-            // Command 5 reads the flash status; it is polled on 516 until bit0 clears, then the
-            // frame is closed.
+            // Command 5 reads the flash status; it is polled on the data port until bit0 clears, then
+            // the frame is closed.
             WriteSMIMAR3100(0xfd, 5);
             Byte bRet;
             do
             {
-                bRet = IoManager.ReadIoPortByte(516);
+                bRet = IoManager.ReadIoPortByte(Host_Indirect_Port + 4);
                 bRet = (Byte)(bRet & 0x01);
             } while (bRet != 0);
             WriteSMIMAR3100(0xfe, 0);
@@ -355,17 +355,17 @@ namespace IxriVex
 
         /// <summary>
         /// Command 11 sends three address bytes and one dummy byte of 0 before data; the read of
-        /// 516 returns the byte at that address.
+        /// the data port returns the byte at that address.
         /// </summary>
         public static Byte Read_Eflash_1Byte(Byte FA2, Byte FA1, Byte FA0)
         {
             WriteSMIMAR3100(0xfe, 0);
             WriteSMIMAR3100(0xfd, 11);
-            IoManager.WriteIoPortByte(516, FA2);
-            IoManager.WriteIoPortByte(516, FA1);
-            IoManager.WriteIoPortByte(516, FA0);
-            IoManager.WriteIoPortByte(516, 0);
-            return IoManager.ReadIoPortByte(516);
+            IoManager.WriteIoPortByte(Host_Indirect_Port + 4, FA2);
+            IoManager.WriteIoPortByte(Host_Indirect_Port + 4, FA1);
+            IoManager.WriteIoPortByte(Host_Indirect_Port + 4, FA0);
+            IoManager.WriteIoPortByte(Host_Indirect_Port + 4, 0);
+            return IoManager.ReadIoPortByte(Host_Indirect_Port + 4);
         }
 
         /// <summary>
@@ -394,17 +394,17 @@ namespace IxriVex
             WriteSMIMAR3100(0xfe, 0);
             WriteSMIMAR3100(0xfd, 2);
 
-            IoManager.WriteIoPortByte(516, FA2);
-            IoManager.WriteIoPortByte(516, FA1);
-            IoManager.WriteIoPortByte(516, FA0);
-            IoManager.WriteIoPortByte(516, Da);
+            IoManager.WriteIoPortByte(Host_Indirect_Port + 4, FA2);
+            IoManager.WriteIoPortByte(Host_Indirect_Port + 4, FA1);
+            IoManager.WriteIoPortByte(Host_Indirect_Port + 4, FA0);
+            IoManager.WriteIoPortByte(Host_Indirect_Port + 4, Da);
 
             WriteSMIMAR3100(0xfe, 0);
             WriteSMIMAR3100(0xfd, 5);
             Byte bRet;
             do
             {
-                bRet = IoManager.ReadIoPortByte(516);
+                bRet = IoManager.ReadIoPortByte(Host_Indirect_Port + 4);
                 bRet = (Byte)(bRet & 0x01);
             } while (bRet != 0);
             WriteSMIMAR3100(0xfe, 0);
