@@ -42,7 +42,7 @@ namespace IxriVex
             {
                 bTemp = IoManager.ReadIoPortByte(KB_STATUS_port);
                 bTemp = (Byte)(bTemp & KB_OBF);
-            } while (bTemp == (Byte)0);	// PMC Status register-Output Buffer Full:  BIT0=1 --> Output Buffer Full
+            } while (bTemp == 0);	// PMC Status register-Output Buffer Full:  BIT0=1 --> Output Buffer Full
         }
 
         /// <summary>
@@ -56,7 +56,7 @@ namespace IxriVex
             {
                 bTemp = IoManager.ReadIoPortByte(KB_STATUS_port);
                 bTemp = (Byte)(bTemp & KB_OBF);
-            } while (bTemp != (Byte)0);	// PMC Status register-Output Buffer Full:  BIT0=1 --> Output Buffer Full
+            } while (bTemp != 0);	// PMC Status register-Output Buffer Full:  BIT0=1 --> Output Buffer Full
         }
 
         /// <summary>
@@ -71,7 +71,7 @@ namespace IxriVex
             {
                 bTemp = IoManager.ReadIoPortByte(KB_STATUS_port);
                 bTemp = (Byte)(bTemp & KB_IBF);
-            } while (bTemp != (Byte)0);	// PMC Status register-  BIT1=1 --> Input Buffer Full
+            } while (bTemp != 0);	// PMC Status register-  BIT1=1 --> Input Buffer Full
         }
         /// <summary>
         /// Waits for both buffers to be empty before writing, then waits again so the command is
@@ -99,12 +99,8 @@ namespace IxriVex
         /// </summary>
         public static Byte Read_KB_data()
         {
-            Byte bRet;
-
             wait_KB_OBF();
-            bRet = IoManager.ReadIoPortByte(KB_DATA_port);
-
-            return bRet;
+            return IoManager.ReadIoPortByte(KB_DATA_port);
         }
 
         // PMC1 para
@@ -116,7 +112,7 @@ namespace IxriVex
             {
                 bTemp = IoManager.ReadIoPortByte(PM1_STATUS_port);
                 bTemp = (Byte)(bTemp & PM1_OBF);
-            } while (bTemp == (Byte)0);	// PMC Status register-Output Buffer Full:  BIT0=1 --> Output Buffer Full
+            } while (bTemp == 0);	// PMC Status register-Output Buffer Full:  BIT0=1 --> Output Buffer Full
         }
 
         public static void wait_PM1_OBE()
@@ -127,7 +123,7 @@ namespace IxriVex
             {
                 bTemp = IoManager.ReadIoPortByte(PM1_STATUS_port);
                 bTemp = (Byte)(bTemp & PM1_OBF);
-            } while (bTemp != (Byte)0);	// PMC Status register-Output Buffer Full:  BIT0=1 --> Output Buffer Full
+            } while (bTemp != 0);	// PMC Status register-Output Buffer Full:  BIT0=1 --> Output Buffer Full
         }
 
         public static void wait_PM1_IBE()
@@ -138,7 +134,7 @@ namespace IxriVex
             {
                 bTemp = IoManager.ReadIoPortByte(PM1_STATUS_port);
                 bTemp = (Byte)(bTemp & PM1_IBF);
-            } while (bTemp != (Byte)0);	// PMC Status register-  BIT1=1 --> Input Buffer Full
+            } while (bTemp != 0);	// PMC Status register-  BIT1=1 --> Input Buffer Full
         }
 
         public static void send_PM1_cmd(Byte PM1Cmd)
@@ -159,12 +155,8 @@ namespace IxriVex
 
         public static Byte Read_PM1_data()
         {
-            Byte bRet;
-
             wait_PM1_OBF();
-            bRet = IoManager.ReadIoPortByte(PM1_DATA_port);
-
-            return bRet;
+            return IoManager.ReadIoPortByte(PM1_DATA_port);
         }
 
         public static void toggle_SI(Byte data)
@@ -350,7 +342,6 @@ namespace IxriVex
             val3 = Embedded_Controller_Get_Ram_Byte(ECINDDR);
             WriteSMIMAR3100EC(0xfe, 0);
             WriteSMIMAR3100EC_EXIT();
-            return;
         }
 
         /// <summary>
@@ -412,7 +403,7 @@ namespace IxriVex
 
         public static void EC_Exit_Idle()
         {
-            RWIo.send_PM1_cmd(0xFC); 
+            send_PM1_cmd(0xFC);
         }
 
         public static void DisableIrq1()

@@ -31,7 +31,6 @@ namespace IxriVex
         /// </summary>
         public static int I2C_Read_Write(Byte ADR, Byte RW, Byte size, Byte offset)
         {
-            Byte bRet = 0;
             Byte bBusStatus = 0;
             if (ADR == 0x58)
             {
