@@ -231,10 +231,10 @@ namespace IxriVex
             send_PM1_cmd(cmd);
         }
 
-        public static void vSendSPIByte(Byte index)
+        public static void vSendSPIByte(Byte data)
         {
             send_PM1_cmd(0x03);
-            send_PM1_cmd(index);
+            send_PM1_cmd(data);
         }
 
         public static Byte BReadByteFromSPI()
